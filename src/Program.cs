@@ -235,7 +235,7 @@ static class Program
         if (networkAddresses == null || networkAddresses.Length < 1 || networkAddresses[0] == null)
             return "";
         string hex = networkAddresses[0];
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         int i = 0;
         while (i < hex.Length)
         {
