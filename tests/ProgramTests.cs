@@ -42,7 +42,7 @@ public class ProgramTests
 
     static Process Start(string machine, bool withGuid, string outDir, string options)
     {
-        string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        string root = NewDir();
         string key = Path.Combine(root, "registry/LocalMachine/software/microsoft/cryptography");
         Directory.CreateDirectory(key);
         if (withGuid)
